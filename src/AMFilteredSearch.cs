@@ -874,11 +874,11 @@ namespace OblaRel.WebParts
 
 						String query = (tmp + " AND " + "(Path:\"" + siteRelUrl + "*\")");
 						fullTextQuery.QueryText=query;
-						fullTextQuery.SelectProperties.Add("Title");
 						fullTextQuery.SelectProperties.Add("Path");//url
-						fullTextQuery.SelectProperties.Add("HitHighlightedSummary");
 						fullTextQuery.SelectProperties.Add("Filename");//filename
+						fullTextQuery.SelectProperties.Add("HitHighlightedSummary");
 						fullTextQuery.SelectProperties.Add("Rank");//rank
+						fullTextQuery.SelectProperties.Add("Title");
 						fullTextQuery.SelectProperties.Add("ContentClass");
 						fullTextQuery.SelectProperties.Add("IsDocument");
 						fullTextQuery.SelectProperties.Add("SiteName");
@@ -1111,6 +1111,8 @@ namespace OblaRel.WebParts
 						else
 						{
 							DataTable myTab = new DataTable();
+							//The results above have been read through, so the grid loads a fresh run of the same query
+							myTab.Load((MOSS2007==false ? fullTextStyleQuery.Execute() : fullTextQuery.Execute())[ResultType.RelevantResults]);
 
 							int numResults = myTab.Rows.Count;
 							int numCols = myTab.Columns.Count;
