@@ -48,8 +48,8 @@ namespace OblaRel.WebParts.Tests
 			if (editSiteXml != null)
 				EditSite(editSiteXml);
 			// The form's fields travel in the query string of a GET postback.
-			File.WriteAllText(Path.Combine(dir, "Web.config"), "<configuration><system.web>"
-				+ "<httpRuntime maxQueryStringLength=\"1000000\" maxUrlLength=\"1000000\" /></system.web></configuration>");
+			File.WriteAllText(Path.Combine(dir, "Web.config"), File.ReadAllText(Path.Combine(example, "Web.config"))
+				.Replace("<httpRuntime ", "<httpRuntime maxQueryStringLength=\"1000000\" maxUrlLength=\"1000000\" "));
 			foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
 				File.Copy(dll, Path.Combine(dir, "bin", Path.GetFileName(dll)));
 			runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", dir);
