@@ -286,7 +286,6 @@ namespace Microsoft.SharePoint
 		public string Url { get { return list.RootFolder.Url + "/" + Name; } }
 		public SPFieldCollection Fields { get { return list.Fields; } }
 		public SPWeb Web { get; private set; }
-		internal SPList List { get { return list; } }
 		internal string Text { get { return data.InnerText; } }
 	}
 

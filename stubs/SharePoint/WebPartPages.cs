@@ -122,7 +122,7 @@ namespace Microsoft.SharePoint.WebPartPages
 		protected override void OnLoad(EventArgs e)
 		{
 			base.OnLoad(e);
-			// Opening: a pane closed before stays hidden in its view state until now.
+			// Opening the pane; one closed earlier keeps Visible false in its view state until here.
 			if (part != null && Page.Request["ToolPaneView"] == "Edit")
 			{
 				Visible = true;
@@ -132,8 +132,7 @@ namespace Microsoft.SharePoint.WebPartPages
 
 		void Apply()
 		{
-			foreach (EditorPart editor in editors)
-				editor.ApplyChanges();
+			editors.ForEach(ed => ed.ApplyChanges());
 			editors.ForEach(ed => ed.SyncChanges());
 		}
 
