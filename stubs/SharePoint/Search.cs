@@ -61,7 +61,8 @@ namespace Microsoft.Office.Server.Search.Query
 					if (counts.Contains(0))
 						continue;
 					int rank = counts.Sum();
-					object[] row = columns.Select(c => (object)Value(c, url, item, Summary(text, words[0]), rank)).ToArray();
+					string summary = Summary(text, words[0]);
+					object[] row = columns.Select(c => (object)Value(c, url, item, summary, rank)).ToArray();
 					hits.Add(new KeyValuePair<int, object[]>(rank, row));
 				}
 			}
