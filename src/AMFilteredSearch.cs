@@ -613,9 +613,11 @@ namespace OblaRel.WebParts
 			{
 				try
 				{
-					//Clear debug and summary
+					//Clear debug, summary and the last search's grid
 					debug_text="";
 					this.label_summary.Text="<hr><br>";
+					this.resultsGrid.Columns.Clear();
+					this.resultsGrid.DataBind();
 					this.label_results.ForeColor = System.Drawing.Color.Black;
 
 					StringBuilder resultSB = new StringBuilder();

@@ -79,16 +79,33 @@ namespace OblaRel.WebParts.Tests
 			Assert.Contains("No columns selected and no search term given - nothing to do", b.Html);
 		}
 
+		static string Grid(Browser b)
+		{
+			return Regex.Match(b.Html, "<table cellspacing=\"0\".*?</table>", RegexOptions.Singleline).Value;
+		}
+
 		[Fact]
-		public void TheResultGridShowsARowForEachHit()
+		public void TheResultGridShowsARowForEachHitOfEachSearch()
 		{
 			Browser b = Configured("ResultGrid=\"true\"");
 			b.Search("budget", "Finance");
-			string grid = Regex.Match(b.Html, "<table cellspacing=\"0\".*?</table>", RegexOptions.Singleline).Value;
+			string grid = Grid(b);
 			Assert.Contains(">FILENAME</th>", grid);
 			Assert.Equal(6, Regex.Matches(grid, "<tr").Count);
 			foreach (string file in new[] { "budget-2026.doc", "q1-report.xls", "untagged.txt", "expenses.doc", "old.doc" })
 				Assert.Contains("<td>" + file + "</td>", grid);
+
+			// A second search: its own hits, one column a result column.
+			b.Search("travel");
+			grid = Grid(b);
+			Assert.Equal(4, Regex.Matches(grid, "<th").Count);
+			Assert.Equal(4, Regex.Matches(grid, "<tr").Count);
+			foreach (string file in new[] { "budget-2026.doc", "travel-policy.doc", "expenses.doc" })
+				Assert.Single(Regex.Matches(grid, "<td>" + file + "</td>"));
+
+			b.Search("zebra");
+			Assert.Contains("No documents found", b.Html);
+			Assert.Equal("", Grid(b));
 		}
 
 		[Fact]
