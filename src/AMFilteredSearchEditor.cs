@@ -119,6 +119,16 @@ namespace OblaRel.WebParts
 				columns.remLib.Click +=new System.Web.UI.ImageClickEventHandler(remCol_Click);
                 searchFields.addLib.Click += new System.Web.UI.ImageClickEventHandler(addSearchField_Click);
                 searchFields.remLib.Click += new System.Web.UI.ImageClickEventHandler(remField_Click);
+                // The order of these calls fixes the order of this.Controls. The click handlers
+                // search that collection by ID and depend on each "_sel" box coming before its
+                // "_avail" box. They stand before the style block, so a colour that fails to
+                // parse there still leaves them in place, to be corrected.
+                ctrls=this.Controls;
+				libraries.addToControls(ref ctrls,false);
+				columns.addToControls(ref ctrls,false);
+                searchFields.addToControls(ref ctrls, false);
+                this.AddSearchOptions();
+                this.AddDisplayOptions();
                 head = this.Page.Header;
                 l1 = new Literal();
                 // headerStyleExists is never set to true, so the style block is always rebuilt
@@ -144,15 +154,6 @@ namespace OblaRel.WebParts
                     l1.ID = "amStyleBlock";
                     head.Controls.Add(l1);
                 }
-                // The order of these calls fixes the order of this.Controls. The click handlers
-                // search that collection by ID and depend on each "_sel" box coming before its
-                // "_avail" box.
-                ctrls=this.Controls;
-				libraries.addToControls(ref ctrls,false);
-				columns.addToControls(ref ctrls,false);
-                searchFields.addToControls(ref ctrls, false);
-                this.AddSearchOptions();
-                this.AddDisplayOptions();
 			}catch(Exception e){
                 amfs.Message = amfs.Message+"<br>CreateChildControls: " + e.Message;
                 if (e.InnerException != null)

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace OblaRel.WebParts.Tests
@@ -112,6 +113,22 @@ namespace OblaRel.WebParts.Tests
 			Assert.False(b.Ticked("Display matched column filter values<br>"));
 			Assert.Equal("10", b.Value("values for each column<br>"));
 			Assert.Equal("200", b.Value("<br>Limit on search items to return"));
+		}
+
+		[Fact]
+		public void AColourThatIsNotValidCanBeCorrectedWhenThePaneIsReopened()
+		{
+			Browser b = new Browser();
+			b.Configure(new[] { "Shared Documents" }, new[] { "Category" }, null, o => o.Fill("string or #FFFFFF format)<br>", "#12XY56"));
+			Assert.Contains("Error in color format", b.Html);
+
+			b.OpenToolPane();
+			Assert.Equal("#12XY56", b.Value("string or #FFFFFF format)<br>"));
+			Assert.Equal(new[] { "Shared Documents" }, b.Options("ListBox_Libraries_sel"));
+			b.Fill("string or #FFFFFF format)<br>", "#336699");
+			b.Click("OK");
+			Assert.Contains("<TH>&nbspCategory&nbsp</TH>", b.Html);
+			Assert.Matches(new Regex("<head>.*background-color:#336699.*</head>", RegexOptions.Singleline), b.Html);
 		}
 	}
 }
