@@ -957,11 +957,12 @@ namespace OblaRel.WebParts
                                 LI.Text = field.Title;
                                 LI.Value = field.Title + "_" + i.ToString();
                                 // FindByText also blocks a column whose title was already added
-                                // from another library. The first library listed therefore decides
-                                // the value for a shared column title.
+                                // from another library, or stands in Selected under any number.
+                                // The first library listed therefore decides the value for a
+                                // shared column title.
                                 if ((columns.ListBoxAvailable.Items.FindByText(LI.Text) == null) &&
                                     (!columns.ListBoxAvailable.Items.Contains(LI)) &&
-                                      (!columns.ListBoxSelected.Items.Contains(LI)))
+                                      (columns.ListBoxSelected.Items.FindByText(LI.Text) == null))
                                 {
                                     columns.ListBoxAvailable.Items.Add(LI);
                                     // i increases only when a column is actually added. The

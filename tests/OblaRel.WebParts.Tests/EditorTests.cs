@@ -130,5 +130,23 @@ namespace OblaRel.WebParts.Tests
 			Assert.Contains("<TH>&nbspCategory&nbsp</TH>", b.Html);
 			Assert.Matches(new Regex("<head>.*background-color:#336699.*</head>", RegexOptions.Singleline), b.Html);
 		}
+
+		[Fact]
+		public void AddingALibraryDoesNotOfferTheSelectedColumnsAgain()
+		{
+			Browser b = new Browser();
+			b.Open();
+			b.OpenToolPane();
+			b.Choose("ListBox_Libraries_avail", "Shared Documents");
+			b.ClickImage("Libraries", 0);
+			foreach (string column in new[] { "Category", "Department", "Owner" })
+			{
+				b.Choose("ListBox_Columns_avail", column);
+				b.ClickImage("Columns", 0);
+			}
+			b.Choose("ListBox_Libraries_avail", "Policies");
+			b.ClickImage("Libraries", 0);
+			Assert.Equal(new[] { "Review Date", "Keywords" }, b.Options("ListBox_Columns_avail"));
+		}
 	}
 }
