@@ -613,9 +613,10 @@ namespace OblaRel.WebParts
 			{
 				try
 				{
-					//Clear debug, summary and the last search's grid
+					//Clear debug, summary and the last search's results and grid
 					debug_text="";
 					this.label_summary.Text="<hr><br>";
+					this.label_results.Text="";
 					this.resultsGrid.Columns.Clear();
 					this.resultsGrid.DataBind();
 					this.label_results.ForeColor = System.Drawing.Color.Black;

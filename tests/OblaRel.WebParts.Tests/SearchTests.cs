@@ -95,17 +95,18 @@ namespace OblaRel.WebParts.Tests
 			foreach (string file in new[] { "budget-2026.doc", "q1-report.xls", "untagged.txt", "expenses.doc", "old.doc" })
 				Assert.Contains("<td>" + file + "</td>", grid);
 
-			// A second search: its own hits, one column a result column.
+			b.Search("zebra");
+			Assert.Contains("No documents found", b.Html);
+			Assert.Equal("", Grid(b));
+
+			// A later search: its own hits, one column a result column.
 			b.Search("travel");
 			grid = Grid(b);
+			Assert.DoesNotContain("No documents found", b.Html);
 			Assert.Equal(4, Regex.Matches(grid, "<th").Count);
 			Assert.Equal(4, Regex.Matches(grid, "<tr").Count);
 			foreach (string file in new[] { "budget-2026.doc", "travel-policy.doc", "expenses.doc" })
 				Assert.Single(Regex.Matches(grid, "<td>" + file + "</td>"));
-
-			b.Search("zebra");
-			Assert.Contains("No documents found", b.Html);
-			Assert.Equal("", Grid(b));
 		}
 
 		[Fact]
