@@ -372,10 +372,12 @@ namespace OblaRel.WebParts
                             }
                         }
                     }
-                    // These calls run inside the per-library loop against the growing columnValues
-                    // list, so the final pass prunes against the union of all selected libraries'
-                    // view fields. When no library is selected the loop never runs and nothing is
-                    // pruned.
+                }
+                // These calls run once, after the per-library loop, so they prune against the
+                // union of all selected libraries' view fields. When no library is selected
+                // nothing is pruned.
+                if (libraries.ListBoxSelected.Items.Count > 0)
+                {
                     pruneInvalidFields(searchFields.ListBoxAvailable, columnValues);
                     pruneInvalidFields(searchFields.ListBoxSelected, columnValues);
                     SortListBox(searchFields.ListBoxAvailable);

@@ -78,8 +78,9 @@ namespace OblaRel.WebParts.Tests
 		[Fact]
 		public void SearchColumnsMoveBothWaysAndStaySorted()
 		{
-			Browser b = new Browser();
-			b.Configure(new[] { "Shared Documents" }, new[] { "Category" }, new[] { "Topics", "Category" });
+			// Topics stands in the default view of Shared Documents only, Category in that of Policies only.
+			Browser b = new Browser("", site => site.Replace("ViewFields=\"Title,Category,Dept,Owner", "ViewFields=\"Title,Dept,Owner"));
+			b.Configure(new[] { "Shared Documents", "Policies" }, new[] { "Category" }, new[] { "Topics", "Category" });
 			b.OpenToolPane();
 			Assert.Equal(new[] { "Category", "Topics" }, b.Options("ListBox_Search_Columns_sel"));
 			b.Choose("ListBox_Search_Columns_sel", "Category");
