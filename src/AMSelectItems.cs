@@ -163,6 +163,8 @@ namespace OblaRel.WebParts
 
                 l3.Text = "Add";
                 l4.Text = "Remove";
+                l1_sel.Text = "Selected " + subject;
+                l2_avail.Text = "Available " + subject;
 
                 System.Web.UI.HtmlControls.HtmlTable table = new System.Web.UI.HtmlControls.HtmlTable();
 
@@ -218,7 +220,7 @@ namespace OblaRel.WebParts
                 table2.Rows[1].Cells[0].Controls.Add(l4);
 
 
-                table.Rows[0].Cells[0].Controls.Add(l2_avail);
+                table.Rows[0].Cells[0].Controls.Add(l1_sel);
 
                 // The selected list sits above the buttons and the available list below, matching
                 // the HTML branch.
@@ -228,7 +230,7 @@ namespace OblaRel.WebParts
                 table.Rows[2].Cells[1].Controls.Add(table2);
                 table.Rows[2].Cells[2].Controls.Add(this.remLib);
 
-                table.Rows[3].Cells[0].Controls.Add(l1_sel);
+                table.Rows[3].Cells[0].Controls.Add(l2_avail);
 
                 table.Rows[4].Cells[0].Controls.Add(this.lba);
 
@@ -317,6 +319,7 @@ namespace OblaRel.WebParts
             {
                 System.Web.UI.WebControls.ListItem li = this.lbs.SelectedItem;
                 this.lbs.Items.Remove(li);
+                this.lba.ClearSelection();
                 this.lba.Items.Add(li);
             }
         }
@@ -331,6 +334,7 @@ namespace OblaRel.WebParts
             {
                 System.Web.UI.WebControls.ListItem li = this.lba.SelectedItem;
                 this.lba.Items.Remove(li);
+                this.lbs.ClearSelection();
                 this.lbs.Items.Add(li);
             }
         }

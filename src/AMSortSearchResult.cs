@@ -6,13 +6,15 @@ namespace OblaRel.WebParts {
     /// </summary>
     internal class AMSortSearchResult : IComparer<AMSearchResult> {
         public int Compare(AMSearchResult x, AMSearchResult y) {
-            // A null x sorts before anything non-null; two nulls compare equal.
+            // A null sorts before anything non-null; two nulls compare equal.
             if (x == null) {
                 if (y == null)
                     return 0;
                 else
                     return -1;
             }
+            else if (y == null)
+                return 1;
             else
                 if (x.Rank == y.Rank)
                     return 0;
