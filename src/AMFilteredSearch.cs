@@ -529,9 +529,10 @@ namespace OblaRel.WebParts
 									{
 										if(cbl_array[j].Items.Count==0)
 										{
+											//A check box shows its text as markup, so the text is encoded; the value, which the search reads, keeps the column value
 											for(int i = 0; i < num_items ; i++)
 											{
-												this.cbl_array[j].Items.Add(vals[i]);
+												this.cbl_array[j].Items.Add(new ListItem(SPEncode.HtmlEncode(vals[i]),vals[i]));
 											}
 										}
 										cbl_array[j].CssClass = amclassName;
@@ -688,7 +689,7 @@ namespace OblaRel.WebParts
 							{
 								if(cbl_array[j].Items[k].Selected)
 								{
-									searchStrings[j].Add(cbl_array[j].Items[k].Text);
+									searchStrings[j].Add(cbl_array[j].Items[k].Value);
 								}
 							}
 						}

@@ -46,12 +46,15 @@ namespace OblaRel.WebParts.Tests
 		[Fact]
 		public void AConfiguredPartShowsEachColumnsDistinctValuesByName()
 		{
-			Browser b = new Browser();
+			Browser b = new Browser("", site => site.Replace("Category=\"HR\"", "Category=\"R&amp;D\""));
 			b.Configure(new[] { "Shared Documents", "Policies" }, new[] { "Owner", "Category", "Department" });
 			Assert.Matches("<TH>&nbspCategory&nbsp</TH>\\s*<TH>&nbspDepartment&nbsp</TH>\\s*<TH>&nbspOwner&nbsp</TH>", b.Html);
-			// Finance, finance and FINANCE once; lookup and user values by name.
-			Assert.Equal(new[] { "Finance", "HR", "Policy", "Finance", "Operations", "People", "Alex Admin", "Jane Doe", "Sam Reader" }, Labels(b));
+			// Finance, finance and FINANCE once; lookup and user values by name; each as text.
+			Assert.Equal(new[] { "Finance", "Policy", "R&amp;D", "Finance", "Operations", "People", "Alex Admin", "Jane Doe", "Sam Reader" }, Labels(b));
 			Assert.True(b.Html.IndexOf("<TABLE class=\"amstyle1\">") < b.Html.IndexOf("value=\"Search\""));
+			b.Search("", "R&amp;D");
+			Assert.Contains("leave.doc", b.Html);
+			Assert.Contains("onboarding.doc", b.Html);
 		}
 
 		[Fact]
