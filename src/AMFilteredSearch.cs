@@ -779,7 +779,7 @@ namespace OblaRel.WebParts
 												newMatch.ParentLibraryName = currentList.Title;
 												newMatch.ParentDefaultViewURL = currentList.DefaultViewUrl;
 												newMatch.FieldInternalName = item.Fields.GetField(validCurrentListColumns[i]).InternalName;
-												newMatch.FieldHtmlValue = Microsoft.SharePoint.Utilities.SPEncode.HtmlEncode(colvalue);
+												newMatch.FieldHtmlValue = Microsoft.SharePoint.Utilities.SPEncode.HtmlEncode(HttpUtility.UrlEncode(colvalue));
 												matches.Add(newMatch);
 											}												
 										}
@@ -1240,7 +1240,7 @@ namespace OblaRel.WebParts
 								{
 									foreach(string srKey in sr.SearchColumnValues.Keys)
 									{
-										string v = sr.SearchColumnValues[srKey] as string;
+										string v = sr.SearchColumnValues[srKey].ToString();
 										resultSB.Append(SPEncode.HtmlEncode(srKey)+": "+SPEncode.HtmlEncode(v ?? "")+"<br>");
 									}
 								}
@@ -1398,6 +1398,9 @@ namespace OblaRel.WebParts
 			try
 			{
 				this.AMColVals.Clear();
+				//Each selected column gets its list, even where no library the user may view has items
+				foreach(string colName in this.AMColsSel.Keys)
+					AMColVals[colName]=new System.Collections.Generic.List<string>();
 				SPWeb web = SPContext.Current.Web;
 				foreach(string libName in AMLibsSel.Keys)
 				{
@@ -1477,8 +1480,9 @@ namespace OblaRel.WebParts
 					}
 				}
 				//We need to reconstruct the control tree at this point if we've updated the checkbox values.
-				this.Controls.Clear();
-				this.CreateChildControls();
+				//Called from CreateChildControls itself, the tree is still being built and is left to it.
+				this.ChildControlsCreated=false;
+				this.EnsureChildControls();
 			}
 			catch(Exception e)
 			{
@@ -1537,7 +1541,7 @@ namespace OblaRel.WebParts
 								if(valLenWithLetters>sLenWithLetters)
 								{
 									fv.RemoveAt(i);
-									fv.Insert(i,s);
+									fv.Insert(i,val);
 									if(fv.Count!=initNum)
 									{
 										throw new Exception("list of column values has changed size");

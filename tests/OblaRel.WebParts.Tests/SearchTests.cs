@@ -137,6 +137,16 @@ namespace OblaRel.WebParts.Tests
 			Assert.Contains("No documents found", b.Html);
 			Assert.DoesNotContain("Error", b.Html);
 			Assert.DoesNotContain("permission", b.Html);
+
+			// Where the user may view none of the chosen libraries, OK leaves all of them out.
+			b = new Browser("", site => site.Replace("CurrentUser=\"2\"", "CurrentUser=\"1\""));
+			b.Configure(new[] { "Board Papers" }, new[] { "Category" });
+			b.EditSite(site => site.Replace("CurrentUser=\"1\"", "CurrentUser=\"2\""));
+			b.OpenToolPane();
+			b.Click("OK");
+			Assert.Contains("<TH>&nbspCategory&nbsp</TH>", b.Html);
+			Assert.DoesNotContain(">Board</label>", b.Html);
+			Assert.DoesNotContain("Error", b.Html);
 		}
 	}
 }
