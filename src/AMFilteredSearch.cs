@@ -544,8 +544,7 @@ namespace OblaRel.WebParts
 										{
 											for(int i = 0; i < num_items ; i++)
 											{
-												string valuieus = i+"_"+vals[i];
-												ListItem lbi = new ListItem(vals[i],(valuieus).ToString());
+												ListItem lbi = new ListItem(vals[i],i+"_"+vals[i]);
 												this.lbl_array[j].Items.Add(lbi);
 											}
 										}
@@ -810,12 +809,12 @@ namespace OblaRel.WebParts
 										matching_FileNames.Add(item.Name);
 										if(nothingSelected)
 										{
-											AMMatch mmm = new AMMatch();
-											mmm.FieldName = "<nofield>";
-											mmm.FieldValue = "<noval>";
-											mmm.ParentDefaultViewURL = currentList.DefaultViewUrl;
-											mmm.ParentLibraryName = currentList.Title;
-											matches.Add(mmm);
+											AMMatch noFieldMatch = new AMMatch();
+											noFieldMatch.FieldName = "<nofield>";
+											noFieldMatch.FieldValue = "<noval>";
+											noFieldMatch.ParentDefaultViewURL = currentList.DefaultViewUrl;
+											noFieldMatch.ParentLibraryName = currentList.Title;
+											matches.Add(noFieldMatch);
 										}
 										aMatch.Matches = matches;
 										MatchedItems[searchUrl]=aMatch;
@@ -828,9 +827,9 @@ namespace OblaRel.WebParts
 					//Next - do the search filtering
 					bool filterBySearchString = true;
 					//Get the search string
-					string tmp = textBox_SearchTerm.Text;
-					this.searchTerm = tmp;
-					if(tmp=="")
+					string term = textBox_SearchTerm.Text;
+					this.searchTerm = term;
+					if(term=="")
 					{
 						filterBySearchString=false;
 					}
@@ -843,11 +842,11 @@ namespace OblaRel.WebParts
 						string siteShortUrl = ((url.Substring(7)));
 						string siteShortUrl2 = (siteShortUrl.Substring(siteShortUrl.IndexOf('/')+1)).ToLower()+"/";
 						
-						FullTextSqlQuery fullTextStyleQuery = 
+						FullTextSqlQuery fullTextSqlQuery = 
 							new FullTextSqlQuery(SPContext.Current.Site);
-						Microsoft.Office.Server.Search.Query.KeywordQuery fullTextQuery = 
+						Microsoft.Office.Server.Search.Query.KeywordQuery keywordQuery = 
 							new Microsoft.Office.Server.Search.Query.KeywordQuery(SPContext.Current.Site);
-						fullTextQuery.ResultTypes= ResultType.RelevantResults;
+						keywordQuery.ResultTypes= ResultType.RelevantResults;
 						
 						// Rank the matched items by hits in their search columns before running the search query
 						foreach(string key in MatchedItems.Keys)
@@ -856,7 +855,7 @@ namespace OblaRel.WebParts
 							am_s_res.Rank=0;
 							foreach(string sr_key in am_s_res.SearchColumnValues.Keys)
 							{
-								if(am_s_res.SearchColumnValues[sr_key].ToString().ToLower().Contains(tmp.ToLower()))
+								if(am_s_res.SearchColumnValues[sr_key].ToString().ToLower().Contains(term.ToLower()))
 								{
 									am_s_res.Rank+=1000;
 								}
@@ -868,39 +867,39 @@ namespace OblaRel.WebParts
 						
 						sbFTQuery.Append("SELECT url, filename, HitHighlightedSummary, rank FROM SCOPE() WHERE isDocument=1 AND \"scope\"='All Sites' ");
 						string safeSiteRelUrl = siteRelUrl.Replace("'","''");
-						string safeTerm = tmp.Replace("'","''");
+						string safeTerm = term.Replace("'","''");
 						sbFTQuery.Append("AND contains(url, '"+safeSiteRelUrl+"') AND FREETEXT('"+safeTerm+"')");
-						fullTextStyleQuery.QueryText = sbFTQuery.ToString();
-						fullTextStyleQuery.ResultTypes= ResultType.RelevantResults;
-						fullTextStyleQuery.EnableStemming=false;
-						fullTextStyleQuery.TrimDuplicates=false;
-						fullTextStyleQuery.RowLimit=search_rtn_limit;
+						fullTextSqlQuery.QueryText = sbFTQuery.ToString();
+						fullTextSqlQuery.ResultTypes= ResultType.RelevantResults;
+						fullTextSqlQuery.EnableStemming=false;
+						fullTextSqlQuery.TrimDuplicates=false;
+						fullTextSqlQuery.RowLimit=search_rtn_limit;
 
-						String query = (tmp + " AND " + "(Path:\"" + siteRelUrl + "*\")");
-						fullTextQuery.QueryText=query;
-						fullTextQuery.SelectProperties.Add("Path");//url
-						fullTextQuery.SelectProperties.Add("Filename");//filename
-						fullTextQuery.SelectProperties.Add("HitHighlightedSummary");
-						fullTextQuery.SelectProperties.Add("Rank");//rank
-						fullTextQuery.SelectProperties.Add("Title");
-						fullTextQuery.SelectProperties.Add("ContentClass");
-						fullTextQuery.SelectProperties.Add("IsDocument");
-						fullTextQuery.SelectProperties.Add("SiteName");
+						String query = (term + " AND " + "(Path:\"" + siteRelUrl + "*\")");
+						keywordQuery.QueryText=query;
+						keywordQuery.SelectProperties.Add("Path");//url
+						keywordQuery.SelectProperties.Add("Filename");//filename
+						keywordQuery.SelectProperties.Add("HitHighlightedSummary");
+						keywordQuery.SelectProperties.Add("Rank");//rank
+						keywordQuery.SelectProperties.Add("Title");
+						keywordQuery.SelectProperties.Add("ContentClass");
+						keywordQuery.SelectProperties.Add("IsDocument");
+						keywordQuery.SelectProperties.Add("SiteName");
 
 						string tpath = SPUtility.GetGenericSetupPath("TEMPLATE\\LAYOUTS");
 
-						bool MOSS2007 = false;
+						bool SP2010 = false;
 						if(tpath.Contains(@"\Web Server Extensions\14\"))
 						{
-							MOSS2007=true;
+							SP2010=true;
 						}
 
 						ResultTableCollection resultsTableCollection;
 
-						if(MOSS2007==false)
-							resultsTableCollection=fullTextStyleQuery.Execute();
+						if(SP2010==false)
+							resultsTableCollection=fullTextSqlQuery.Execute();
 						else
-							resultsTableCollection=fullTextQuery.Execute();
+							resultsTableCollection=keywordQuery.Execute();
 
 
 						ResultTable relevantResults = resultsTableCollection[ResultType.RelevantResults];
@@ -976,7 +975,7 @@ namespace OblaRel.WebParts
 								if(sr_val.Rank>0)
 								{
 									string docHighlight = sr_val.HitHighlightedSummary;
-									string docFormattedHighlight = sr_val.FormattedHitHighlight(tmp);
+									string docFormattedHighlight = sr_val.FormattedHitHighlight(term);
 									if(docFormattedHighlight=="")
 									{
 										docFormattedHighlight=docHighlight;
@@ -1025,7 +1024,7 @@ namespace OblaRel.WebParts
 												
 												string v = sr_val.SearchColumnValues[mkey].ToString();
 												string v2 = v.ToLower();
-												string searchTerm2 = tmp.ToLower();
+												string searchTerm2 = term.ToLower();
 												string hitText = "";
 												if(show_search_columns)
 												{
@@ -1033,9 +1032,9 @@ namespace OblaRel.WebParts
 												}
 												if(v2.Contains(searchTerm2))
 												{
-													int ind = v.IndexOf(tmp,StringComparison.CurrentCultureIgnoreCase);
+													int ind = v.IndexOf(term,StringComparison.CurrentCultureIgnoreCase);
 													int oLen = v.Length;
-													int termLen= tmp.Length;
+													int termLen= term.Length;
 													string firsthalf = v.Substring(0,ind);
 													string match_ = v.Substring(ind,termLen);
 													string secondhalf = v.Substring(ind+termLen,oLen-(termLen+ind));
@@ -1116,7 +1115,7 @@ namespace OblaRel.WebParts
 						{
 							DataTable myTab = new DataTable();
 							//The results above have been read through, so the grid loads a fresh run of the same query
-							myTab.Load((MOSS2007==false ? fullTextStyleQuery.Execute() : fullTextQuery.Execute())[ResultType.RelevantResults]);
+							myTab.Load((SP2010==false ? fullTextSqlQuery.Execute() : keywordQuery.Execute())[ResultType.RelevantResults]);
 
 							int numResults = myTab.Rows.Count;
 							int numCols = myTab.Columns.Count;
@@ -1145,7 +1144,7 @@ namespace OblaRel.WebParts
 									else if(colname=="HITHIGHLIGHTEDSUMMARY")
 									{
 										fhighlight=rowobj[j].ToString();
-										highlightText(fhighlight,tmp);
+										highlightText(fhighlight,term);
 									}
 									else if(colname=="RANK")
 									{
