@@ -308,7 +308,6 @@ namespace OblaRel.WebParts
 			}
 
 			this.Controls.Add(brk);
-			StringBuilder columnList = new StringBuilder();
 			if(this.AMColsSel.Count!=this.AMColVals.Count)
 			{
 				this.UpdateColumnValues();
@@ -394,8 +393,7 @@ namespace OblaRel.WebParts
 					{
 						foreach(Control c in head.Controls)
 						{
-							string myId = c.ID;
-							if(myId=="amStyleBlock")
+							if(c.ID=="amStyleBlock")
 							{
 								head.Controls.Remove(c);
 								break;
@@ -414,11 +412,7 @@ namespace OblaRel.WebParts
 					//Remove the "QueryScript" link to keep html valid						
 					SPFarm farm = SPFarm.Local;
 					Version currentFarmVersion = farm.BuildVersion;
-					int majorVersion = currentFarmVersion.Major;
-					int majorBuildNumber = currentFarmVersion.MajorRevision;
-					int minor = currentFarmVersion.Minor;
 					int minorBuild = currentFarmVersion.MinorRevision;
-					String build = currentFarmVersion.ToString();
 					if(minorBuild > 6415)// 6415 being a magic number produced after some trial and error
 					{
 						//Remove all references to the query script block
@@ -426,8 +420,7 @@ namespace OblaRel.WebParts
 						{
 							foreach(Control c in head.Controls)
 							{
-								string myId = c.ID;
-								if(myId=="amQueryScriptBlock")
+								if(c.ID=="amQueryScriptBlock")
 								{
 									head.Controls.Remove(c);
 									break;
@@ -471,8 +464,7 @@ namespace OblaRel.WebParts
 					//Set some values in the webpart
 					if(this.am_libs_sel.Count==0 || this.am_cols_sel.Count==0)
 					{
-						string largerWebPartId = this.ID;
-						label_info.Text = "<span style=\"width:100%; color: #FF0000; text-align: center\"><br><br>Web Part not yet configured.<br>Please open \"Modify Shared Web Part\" menu<br>to select libraries to search and columns to choose from<br><br><br>Click <A HREF=javascript:MSOTlPn_ShowToolPane2Wrapper('Edit',this,'" + largerWebPartId + "');>here</A> to open the web part editor<br><br></span><br>&copy 2009 Jane Doe, <A HREF='http://www.oblarel.example'>OblaRel</A><br>";
+						label_info.Text = "<span style=\"width:100%; color: #FF0000; text-align: center\"><br><br>Web Part not yet configured.<br>Please open \"Modify Shared Web Part\" menu<br>to select libraries to search and columns to choose from<br><br><br>Click <A HREF=javascript:MSOTlPn_ShowToolPane2Wrapper('Edit',this,'" + this.ID + "');>here</A> to open the web part editor<br><br></span><br>&copy 2009 Jane Doe, <A HREF='http://www.oblarel.example'>OblaRel</A><br>";
 					}
 					else
 					{
@@ -623,7 +615,6 @@ namespace OblaRel.WebParts
 
 					StringBuilder resultSB = new StringBuilder();
 					string sTemplate = "<br><A href='{0}' />{1}</A> <BR>{2}<BR>";
-					StringBuilder sbDebug = new StringBuilder();
 
 					List<string> matching_ItemUrls =new List<string>();
 					List<string> matching_FileNames= new List<string>();
@@ -839,7 +830,7 @@ namespace OblaRel.WebParts
 						List<AMSearchResult> searchResults = new List<AMSearchResult>();
 						string siteRelUrl = web.ServerRelativeUrl;
 						string url = web.Url;
-						string siteShortUrl = ((url.Substring(7)));
+						string siteShortUrl = url.Substring(7);
 						string siteShortUrl2 = (siteShortUrl.Substring(siteShortUrl.IndexOf('/')+1)).ToLower()+"/";
 						
 						FullTextSqlQuery fullTextSqlQuery = 
@@ -983,7 +974,6 @@ namespace OblaRel.WebParts
 									string docUrl = sr_val.Url.ToLower();
 									string docShortUrl = docUrl.Substring(docUrl.IndexOf(siteShortUrl2)+siteShortUrl2.Length);
 									string libShortUrl = docShortUrl.Substring(0,docShortUrl.IndexOf('/'));
-									int docRank = sr_val.Rank;
 									if(libShortUrls.Contains(libShortUrl))
 									{
 										otherLibRelevant=true;
@@ -1121,7 +1111,6 @@ namespace OblaRel.WebParts
 							int numCols = myTab.Columns.Count;
 
 							string fname = "";
-							string flink = "";
 							string fhighlight = "";
 							for(int i = 0; i<numResults;i++)
 							{
@@ -1198,9 +1187,6 @@ namespace OblaRel.WebParts
 								string fullHostPageUrl = web.Url;
 								if(fullHostPageUrl[fullHostPageUrl.Length-1]!='/')
 									fullHostPageUrl+="/";
-
-								string absLink = sr.Url;
-								string parentLibUrl = sr.ParentLib;
 
 								string fullListItemUrl = fullHostPageUrl + key;
 
@@ -1400,7 +1386,6 @@ namespace OblaRel.WebParts
 				//Each selected column gets its list, even where no library the user may view has items
 				foreach(string colName in this.AMColsSel.Keys)
 					AMColVals[colName]=new System.Collections.Generic.List<string>();
-				SPWeb web = SPContext.Current.Web;
 				foreach(string libName in AMLibsSel.Keys)
 				{
 					Guid libGuid = new Guid((string)AMLibsSel[libName]);
@@ -1451,7 +1436,6 @@ namespace OblaRel.WebParts
 								}
 								if(list.Fields.ContainsField(colName))
 								{
-									SPField f = list.Fields[colName];
 									if(currentItem[colName]!=null)
 									{
 										int field_type = (int)fieldTypes[colName];
@@ -1570,8 +1554,7 @@ namespace OblaRel.WebParts
 				char[] mychar = {'#'};
 				if(fieldType==1)
 				{
-					string cv1 = colValue.Split(mychar)[1];
-					colValue = cv1;
+					colValue = colValue.Split(mychar)[1];
 				}
 				else if(fieldType==2)
 				{
