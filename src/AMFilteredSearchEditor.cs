@@ -51,15 +51,15 @@ namespace OblaRel.WebParts
         Label label_searchlimit;
         System.Web.UI.WebControls.Panel aPanel;
         System.Web.UI.HtmlControls.HtmlHead head;              
-        System.Web.UI.WebControls.Literal l1;
+        System.Web.UI.WebControls.Literal l_styleBlock;
         System.Web.UI.WebControls.Literal endGap;
 		AMFilteredSearch amfs;
-		System.Drawing.Color mC;
+		System.Drawing.Color myColor;
 		AMStyle myStyle;
 		System.Web.UI.ControlCollection ctrls;
 		private Panel[] panels;
-        private bool show_libray_links = false;
-        private bool filter_libray_links = false;
+        private bool show_library_links = false;
+        private bool filter_library_links = false;
         private bool reverse_alpha = false;
         private bool show_matching_columns = false;
         private bool show_hits_in_columns = false;
@@ -130,7 +130,7 @@ namespace OblaRel.WebParts
                 this.AddSearchOptions();
                 this.AddDisplayOptions();
                 head = this.Page.Header;
-                l1 = new Literal();
+                l_styleBlock = new Literal();
                 // headerStyleExists is never set to true, so the style block is always rebuilt
                 // from the current ColorTheme after any earlier one is removed.
                 bool headerStyleExists = false;
@@ -148,11 +148,11 @@ namespace OblaRel.WebParts
                 }
                 if (!headerStyleExists && WebPartToEdit is AMFilteredSearch) {
                     amfs = WebPartToEdit as AMFilteredSearch;
-                    mC = amfs.parseColor(amfs.ColorTheme);
-                    myStyle = new AMStyle(mC);
-                    l1.Text = myStyle.getStyles();
-                    l1.ID = "amStyleBlock";
-                    head.Controls.Add(l1);
+                    myColor = amfs.parseColor(amfs.ColorTheme);
+                    myStyle = new AMStyle(myColor);
+                    l_styleBlock.Text = myStyle.getStyles();
+                    l_styleBlock.ID = "amStyleBlock";
+                    head.Controls.Add(l_styleBlock);
                 }
 			}catch(Exception e){
                 amfs.Message = amfs.Message+"<br>CreateChildControls: " + e.Message;
@@ -189,8 +189,8 @@ namespace OblaRel.WebParts
                     // selected text parses back to the same enum member.
                     table_styles = (tableStyles)System.Enum.Parse(typeof(tableStyles), ddl_SelectStyle.SelectedItem.Text);
                     amfs.Table_Style = table_styles;
-                    this.show_libray_links = checkBox_ShowLibraries.Checked;
-                    this.filter_libray_links = checkBox_FilterLibraries.Checked;
+                    this.show_library_links = checkBox_ShowLibraries.Checked;
+                    this.filter_library_links = checkBox_FilterLibraries.Checked;
 
                     this.show_matching_columns = checkBox_ShowMatchingColumns.Checked;
                     this.show_hits_in_columns = checkBox_ShowHitsInColumns.Checked;
@@ -200,8 +200,8 @@ namespace OblaRel.WebParts
                     this.reverse_alpha = checkBox_ReverseAlpha.Checked;
                     this.use_listboxes = checkBox_UseListBoxes.Checked;
                     this.show_debug = checkBox_ShowDebug.Checked;
-                    amfs.ShowLibraryLink = this.show_libray_links;
-                    amfs.FilterLibraryLink = this.filter_libray_links;
+                    amfs.ShowLibraryLink = this.show_library_links;
+                    amfs.FilterLibraryLink = this.filter_library_links;
                     amfs.SearchBoxAbove = this.search_box_above;
                     amfs.ShowHitsInColumns = show_hits_in_columns;
                     amfs.ShowMatchingColumns = this.show_matching_columns;
@@ -264,8 +264,8 @@ namespace OblaRel.WebParts
                     table_color = amfs.ColorTheme;
                     table_styles = (tableStyles)amfs.Table_Style;
 
-                    show_libray_links = amfs.ShowLibraryLink;
-                    filter_libray_links = amfs.FilterLibraryLink;
+                    show_library_links = amfs.ShowLibraryLink;
+                    filter_library_links = amfs.FilterLibraryLink;
                     search_box_above = amfs.SearchBoxAbove;
                     show_hits_in_columns = amfs.ShowHitsInColumns;
                     show_matching_columns = amfs.ShowMatchingColumns;
@@ -296,8 +296,8 @@ namespace OblaRel.WebParts
                     ddl_SelectStyle.SelectedIndex=selectedIndex;
                     this.textBox_MaxValues.Text = max_vals.ToString();
                     this.textBox_SearchLimit.Text = search_rtn_lim.ToString();
-                    checkBox_ShowLibraries.Checked = show_libray_links;
-                    checkBox_FilterLibraries.Checked = filter_libray_links;
+                    checkBox_ShowLibraries.Checked = show_library_links;
+                    checkBox_FilterLibraries.Checked = filter_library_links;
                     checkBox_ShowMatchingColumns.Checked = show_matching_columns;
                     checkBox_ShowHitsInColumns.Checked = show_hits_in_columns;
                     checkBox_ShowSearchColumns.Checked = show_search_columns;
@@ -306,8 +306,8 @@ namespace OblaRel.WebParts
                     checkBox_UseListBoxes.Checked = use_listboxes;
                     checkBox_ShowDebug.Checked = show_debug;
                 }
-                SPWeb scriptWeb = SPContext.Current.Web;
-                foreach (SPList myList in scriptWeb.Lists)
+                SPWeb web = SPContext.Current.Web;
+                foreach (SPList myList in web.Lists)
                 {
                     // Only libraries that are visible, are document libraries, have at least one
                     // item, and that the current user can view are offered.
@@ -333,26 +333,25 @@ namespace OblaRel.WebParts
                         }
                     }
                 }
-                List<string> columnValues = new List<string>();
+                List<string> viewFields = new List<string>();
                 foreach (ListItem li in libraries.ListBoxSelected.Items)
                 {
-                    string columnValue = li.Value;
-                    Guid lid = new Guid(columnValue);
+                    Guid lid = new Guid(li.Value);
                     // Passing true makes GetList throw for a library that no longer exists. The
                     // exception is caught below, so the rest of the sync stops and the error is
                     // appended to Message.
-                    SPList myList = scriptWeb.Lists.GetList(lid, true);
+                    SPList myList = web.Lists.GetList(lid, true);
                     SPView simpleView;
                     SPViewFieldCollection fieldColl;
                     simpleView = myList.DefaultView;
                     fieldColl = simpleView.ViewFields;
                     // The candidate search columns come only from the default view's fields. Any
-                    // internal name seen in any selected library is collected in columnValues.
+                    // internal name seen in any selected library is collected in viewFields.
                     foreach (string scol in fieldColl)
                     {
-                        if (!columnValues.Contains(scol))
+                        if (!viewFields.Contains(scol))
                         {
-                            columnValues.Add(scol);
+                            viewFields.Add(scol);
                         }
                         SPField the_Col = myList.Fields.GetFieldByInternalName(scol);
 
@@ -378,8 +377,8 @@ namespace OblaRel.WebParts
                 // nothing is pruned.
                 if (libraries.ListBoxSelected.Items.Count > 0)
                 {
-                    pruneInvalidFields(searchFields.ListBoxAvailable, columnValues);
-                    pruneInvalidFields(searchFields.ListBoxSelected, columnValues);
+                    pruneInvalidFields(searchFields.ListBoxAvailable, viewFields);
+                    pruneInvalidFields(searchFields.ListBoxSelected, viewFields);
                     SortListBox(searchFields.ListBoxAvailable);
                     SortListBox(searchFields.ListBoxSelected);
                 }
@@ -939,10 +938,9 @@ namespace OblaRel.WebParts
             {
                 foreach (ListItem li in lbs.Items)
                 {
-                    string columnValue = li.Value;
-                    Guid lid = new Guid(columnValue);
-                    SPWeb scriptWeb = SPContext.Current.Web;
-                    SPList myList = scriptWeb.Lists.GetList(lid, false);
+                    Guid lid = new Guid(li.Value);
+                    SPWeb web = SPContext.Current.Web;
+                    SPList myList = web.Lists.GetList(lid, false);
                     SPFieldCollection fields = myList.Fields;
                     int i = 0;
                     foreach (SPField field in fields)
@@ -1037,13 +1035,12 @@ namespace OblaRel.WebParts
                 // an unsaved edit to the limit does not apply here.
                 this.max_vals = this.amfs.MaxVals;
                 retVal = true;
-                SPWeb scriptWeb = SPContext.Current.Web;
+                SPWeb web = SPContext.Current.Web;
                 List<string> valueList = new List<string>();
                 foreach (ListItem lib_li in libraries.ListBoxSelected.Items)
                 {
-                    string columnValue = lib_li.Value;
-                    Guid lid = new Guid(columnValue);
-                    SPList myList = scriptWeb.Lists.GetList(lid, false);
+                    Guid lid = new Guid(lib_li.Value);
+                    SPList myList = web.Lists.GetList(lid, false);
                     // Libraries that lack the column are skipped. The distinct-value list is
                     // shared across libraries, so the same value found in two libraries counts
                     // only once.
