@@ -131,22 +131,18 @@ namespace OblaRel.WebParts
                 this.AddDisplayOptions();
                 head = this.Page.Header;
                 l_styleBlock = new Literal();
-                // headerStyleExists is never set to true, so the style block is always rebuilt
-                // from the current ColorTheme after any earlier one is removed.
-                bool headerStyleExists = false;
                 // Any existing "amStyleBlock" is removed first so the header holds only one copy
                 // of the generated styles. The loop breaks straight after Remove because the
                 // collection has changed under the foreach.
                 if (head.HasControls()) {
                     foreach (System.Web.UI.Control c in head.Controls) {
-                        string ID = c.ID;
-                        if (ID == "amStyleBlock") {
+                        if (c.ID == "amStyleBlock") {
                             head.Controls.Remove(c);
                             break;
                         }
                     }
                 }
-                if (!headerStyleExists && WebPartToEdit is AMFilteredSearch) {
+                if (WebPartToEdit is AMFilteredSearch) {
                     amfs = WebPartToEdit as AMFilteredSearch;
                     myColor = amfs.parseColor(amfs.ColorTheme);
                     myStyle = new AMStyle(myColor);
@@ -262,7 +258,7 @@ namespace OblaRel.WebParts
                     Hash2Box(amfs.AMSearchColsSel, searchFields.ListBoxSelected);
                     Hash2Box(amfs.AMSearchColsAvail, searchFields.ListBoxAvailable);
                     table_color = amfs.ColorTheme;
-                    table_styles = (tableStyles)amfs.Table_Style;
+                    table_styles = amfs.Table_Style;
 
                     show_library_links = amfs.ShowLibraryLink;
                     filter_library_links = amfs.FilterLibraryLink;
@@ -281,8 +277,7 @@ namespace OblaRel.WebParts
                     // enum. If the stored style is not found, selectedIndex stays -1 and the
                     // drop-down keeps its default selection.
                     ddl_SelectStyle.Items.Clear();
-                    string[] names;
-                    names = Enum.GetNames(typeof(tableStyles));
+                    string[] names = Enum.GetNames(typeof(tableStyles));
                     int selectedIndex = -1;
                     for (int i = 0; i < names.Length; i++)
                     {
@@ -315,8 +310,7 @@ namespace OblaRel.WebParts
                     {
                         if (myList.ItemCount > 0)
                         {
-                            SPUser CurrentUser;
-                            CurrentUser = SPContext.Current.Web.CurrentUser;
+                            SPUser CurrentUser = SPContext.Current.Web.CurrentUser;
 
                             if (myList.DoesUserHavePermissions(CurrentUser, SPBasePermissions.ViewListItems))
                             {
@@ -341,13 +335,9 @@ namespace OblaRel.WebParts
                     // exception is caught below, so the rest of the sync stops and the error is
                     // appended to Message.
                     SPList myList = web.Lists.GetList(lid, true);
-                    SPView simpleView;
-                    SPViewFieldCollection fieldColl;
-                    simpleView = myList.DefaultView;
-                    fieldColl = simpleView.ViewFields;
                     // The candidate search columns come only from the default view's fields. Any
                     // internal name seen in any selected library is collected in viewFields.
-                    foreach (string scol in fieldColl)
+                    foreach (string scol in myList.DefaultView.ViewFields)
                     {
                         if (!viewFields.Contains(scol))
                         {
@@ -862,7 +852,7 @@ namespace OblaRel.WebParts
                             break;
                         case 2:
                             panels[i].Controls.Add(checkBox_UseListBoxes);
-                            panels[i].Controls.Add(label_uselistboxes    );
+                            panels[i].Controls.Add(label_uselistboxes);
                             break;
                         case 3:
                             panels[i].Controls.Add(checkBox_ReverseAlpha);
@@ -905,9 +895,7 @@ namespace OblaRel.WebParts
                 List<ListItem> fieldsToDelete = new List<ListItem>();
                 foreach (ListItem li in listBox.Items)
                 {
-                    string fieldName;
-                    fieldName = li.Value;
-                    if (!validFieldList.Contains(fieldName))
+                    if (!validFieldList.Contains(li.Value))
                     {
                         fieldsToDelete.Add(li);
                     }
@@ -1030,11 +1018,10 @@ namespace OblaRel.WebParts
             try
             {
                 string colName = item.Text;
-                bool retVal = false;
+                bool retVal = true;
                 // The limit is read from the web part's saved MaxVals, not from the text box, so
                 // an unsaved edit to the limit does not apply here.
                 this.max_vals = this.amfs.MaxVals;
-                retVal = true;
                 SPWeb web = SPContext.Current.Web;
                 List<string> valueList = new List<string>();
                 foreach (ListItem lib_li in libraries.ListBoxSelected.Items)
@@ -1050,13 +1037,10 @@ namespace OblaRel.WebParts
                         {
                             if (lItem[colName]!=null)
                             {
-                                string temp2;
-                                temp2 = lItem[colName].ToString();
-                                if (!valueList.Contains(temp2))
+                                string value = lItem[colName].ToString();
+                                if (!valueList.Contains(value))
                                 {
-                                    {
-                                        valueList.Add(temp2);
-                                    }
+                                    valueList.Add(value);
                                 }
                             }
                             if (valueList.Count > this.max_vals)
@@ -1094,9 +1078,7 @@ namespace OblaRel.WebParts
                 lb.Items.Clear();
                 foreach (string key in ht.Keys)
                 {
-                    string temp;
-                    temp = (string)ht[key];
-                    ListItem li = new ListItem(key, temp);
+                    ListItem li = new ListItem(key, (string)ht[key]);
                     lb.Items.Add(li);
                 }
                 lb.ClearSelection();
@@ -1121,9 +1103,7 @@ namespace OblaRel.WebParts
                 ht.Clear();
                 foreach (ListItem li in lb.Items)
                 {
-                    string h1 = li.Text;
-                    string h2 = li.Value;
-                    ht[h1] = h2;
+                    ht[li.Text] = li.Value;
                 }
             }
             catch (Exception e)
