@@ -38,7 +38,6 @@ namespace OblaRel.WebParts {
             // An empty summary returns at once; a null query throws when its Length is read.
             if (hit_highlighted_summary == "") return "";
             string temp_text = hit_highlighted_summary;
-            string bold_temp = "";
             int s_len = temp_text.Length;
             int query_len = query.Length;
             List<string> bolded = new List<string>();
@@ -61,8 +60,7 @@ namespace OblaRel.WebParts {
                 bold_string = "<b>" + key + "</b>";
                 // Replace is case-sensitive, so "Foo" and "foo" are each bolded only where that
                 // exact spelling occurs.
-                bold_temp = temp_text.Replace(key, bold_string);
-                temp_text = bold_temp;
+                temp_text = temp_text.Replace(key, bold_string);
             }
 
             return temp_text;

@@ -119,9 +119,9 @@ namespace OblaRel.WebParts
         /// </summary>
         private void rgb2hsv(int ri, int gi, int bi, out double h, out double s, out double v)
         {
-            double r1 = (double)ri / 255.0d;
-            double g1 = (double)gi / 255.0d;
-            double b1 = (double)bi / 255.0d;
+            double r1 = ri / 255.0d;
+            double g1 = gi / 255.0d;
+            double b1 = bi / 255.0d;
 
             double min, max, delta;
 
@@ -183,9 +183,9 @@ namespace OblaRel.WebParts
             // A saturation under one step is drawn as grey, using value alone and ignoring hue.
             if (s < 0.00392156862745098)
             {
-                R = Convert.ToInt32(( v * 255));
-                G = Convert.ToInt32(( v * 255));
-                B = Convert.ToInt32(( v * 255));
+                R = Convert.ToInt32(v * 255);
+                G = Convert.ToInt32(v * 255);
+                B = Convert.ToInt32(v * 255);
                 return;
             }
 
@@ -196,7 +196,7 @@ namespace OblaRel.WebParts
             // i is the 60-degree sector and f the position within it. Input from rgb2hsv gives 0
             // to 5, since h < 360.
             int i = Convert.ToInt32(Math.Floor(hin));
-            double f = hin - (float)i;
+            double f = hin - i;
 
             double p = v * (1.0d - s);
             double q = v * (1.0d - (s * f));
