@@ -77,9 +77,9 @@ namespace OblaRel.WebParts
         /// ListBox_Doc_Libs_sel and ListBox_Doc_Libs_avail, so two instances with the same subject
         /// get the same IDs.
         /// </summary>
-        public AMSelectItems(string sin)
+        public AMSelectItems(string subjectName)
         {
-            string w = sin.Replace(' ', '_');
+            string w = subjectName.Replace(' ', '_');
             this.lba = new System.Web.UI.WebControls.ListBox();
             this.lbs = new System.Web.UI.WebControls.ListBox();
             this.lbs.ID = "ListBox_" + w + "_sel";
@@ -88,7 +88,7 @@ namespace OblaRel.WebParts
             this.addLib = new System.Web.UI.WebControls.ImageButton();
             this.remLib = new System.Web.UI.WebControls.ImageButton();
 
-            subject = sin;
+            subject = subjectName;
 
             System.Web.UI.WebControls.Unit u = new System.Web.UI.WebControls.Unit(100.0, System.Web.UI.WebControls.UnitType.Percentage);
             this.lba.Items.Clear();
@@ -101,9 +101,9 @@ namespace OblaRel.WebParts
         /// Same as the one-argument constructor, except the info message is set to the given text
         /// instead of "".
         /// </summary>
-        public AMSelectItems(string sin, string _message)
+        public AMSelectItems(string subjectName, string infoMessage)
         {
-            string w = sin.Replace(' ', '_');
+            string w = subjectName.Replace(' ', '_');
             this.lba = new System.Web.UI.WebControls.ListBox();
             this.lbs = new System.Web.UI.WebControls.ListBox();
             this.lbs.ID = "ListBox_" + w + "_sel";
@@ -112,14 +112,14 @@ namespace OblaRel.WebParts
             this.addLib = new System.Web.UI.WebControls.ImageButton();
             this.remLib = new System.Web.UI.WebControls.ImageButton();
 
-            subject = sin;
+            subject = subjectName;
 
             System.Web.UI.WebControls.Unit u = new System.Web.UI.WebControls.Unit(100.0, System.Web.UI.WebControls.UnitType.Percentage);
             this.lba.Items.Clear();
             this.lbs.Items.Clear();
             this.lba.Width = u;
             this.lbs.Width = u;
-            this.InfoMessage = _message;
+            this.InfoMessage = infoMessage;
         }
         private void lba_SelectedIndexChanged(object sender, System.EventArgs e)
         {
