@@ -52,7 +52,9 @@ namespace OblaRel.WebParts.Tests
 				.Replace("<httpRuntime ", "<httpRuntime maxQueryStringLength=\"1000000\" maxUrlLength=\"1000000\" "));
 			foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
 				File.Copy(dll, Path.Combine(dir, "bin", Path.GetFileName(dll)));
-			runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", dir);
+			// Mono's first look at the default domain fails now and then when test classes run it at once.
+			lock (typeof(Browser))
+				runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", dir);
 		}
 
 		public void EditSite(Func<string, string> edit)
